@@ -110,7 +110,7 @@ namespace elkcollect.Helper
         {
             Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Indexing jobs history on ELK...");
             var response = _httpClient.GetAsync(
-                string.Format("api/jobs/history/?sid=1&showFlat=true&start_date={0}", _date.ToString("MM/dd/yy"))).Result;
+                string.Format("api/jobs/history/?sid=1&showFlat=true&start_date={0}", _date.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture))).Result;
             if (response.IsSuccessStatusCode)
             {
                 dynamic obj = response.Content.ReadAsAsync<ExpandoObject>().Result;
@@ -147,7 +147,7 @@ namespace elkcollect.Helper
                             if (backup_res.IsSuccessStatusCode)
                             {
                                 dynamic back_out = backup_res.Content.ReadAsAsync<ExpandoObject>().Result;
-                                if (back_out.BackupStatus != null)
+                                if (back_out.BackupStatus != null && back_out.BackupStatus.Count > 0)
                                 {
                                     // Only the first BackupStatus entry's output is kept.
                                     x.output = back_out.BackupStatus[0].output;
@@ -169,7 +169,7 @@ namespace elkcollect.Helper
         {
             Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Indexing alerts on ELK...");
             var response = _httpClient.GetAsync(
-                string.Format("api/reports/system/alerts/?start_date={0}&sid=1", _date.ToString("MM/dd/yy"))).Result;
+                string.Format("api/reports/system/alerts/?start_date={0}&sid=1", _date.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture))).Result;
             if (response.IsSuccessStatusCode)
             {
                 dynamic obj = response.Content.ReadAsAsync<ExpandoObject>().Result;
@@ -231,7 +231,7 @@ namespace elkcollect.Helper
                     data = response.Content.ReadAsAsync<ExpandoObject>().Result;
 
                     // Stored as "lat,lon" text, for example "51.5,-0.12".
-                    data.location = string.Format("{0},{1}", data.latitude, data.longitude);
+                    data.location = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1}", data.latitude, data.longitude);
                     appliance.geoip = data;
                 }
 
@@ -259,7 +259,7 @@ namespace elkcollect.Helper
 
                 // health status
                 response = _httpClient.GetAsync(
-                 string.Format("api/jobs/history/?sid=1&showFlat=true&start_date={0}", _date.ToString("MM/dd/yy"))).Result;
+                 string.Format("api/jobs/history/?sid=1&showFlat=true&start_date={0}", _date.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture))).Result;
                 if (response.IsSuccessStatusCode)
                 {
                     dynamic obj = response.Content.ReadAsAsync<ExpandoObject>().Result;

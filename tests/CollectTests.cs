@@ -2,6 +2,7 @@ using elkcollect.Helper;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -23,7 +24,17 @@ namespace elkcollect.Tests
             }
             var settings = Settings();
             ((JArray)settings["files"]).Add(new JObject { ["path"] = "/nonexistent/elkcollect.conf", ["type"] = "missing" });
-            Program.Main(new[] { Write(settings) });
+            // A culture that writes dates with dots: the appliance still gets its MM/dd/yy dates.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Program.Main(new[] { Write(settings) });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             return CollectHelper.Init();
         });
 
