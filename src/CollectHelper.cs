@@ -87,9 +87,6 @@ namespace elkcollect.Helper
         public static void ElkLogin(string url, string user, string pass)
         {
             Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Checking connection with elk... ");
-            var elk_uri = new Uri(url);
-
-
             var uri = new Uri(url);
             var settings = new ConnectionSettings(uri);
             settings.BasicAuthentication(user, pass);
