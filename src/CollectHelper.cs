@@ -125,8 +125,7 @@ namespace elkcollect.Helper
                             // sort_start_time is seconds since the Unix epoch in UTC; for example
                             // 86400 becomes 1970-01-02 00:00 UTC. When it is missing or not
                             // numeric, timestamp is just left unset.
-                            var dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                            x.timestamp = dt.AddSeconds(x.sort_start_time);
+                            x.timestamp = DateTime.UnixEpoch.AddSeconds(x.sort_start_time);
                         }
                         catch
                         {
