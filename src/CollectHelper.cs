@@ -384,7 +384,7 @@ namespace elkcollect.Helper
 
                 while (reader.Read())
                 {
-                    string val = (string)reader[0].ToString();
+                    string val = reader[0].ToString();
                     dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject<ExpandoObject>(val);
                     obj.asset_tag = asset_tag;
                     obj.timestamp = _date;
