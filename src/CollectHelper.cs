@@ -210,10 +210,8 @@ namespace elkcollect.Helper
 
                     // en-US culture is needed for the day and month names and the AM/PM marker;
                     // when parsing fails, install_date_dt is just left unset.
-                    var obj = DateTime.ParseExact(install_date, "ddd d MMM yyyy hh:mm:ss tt ", new System.Globalization.CultureInfo("en-US"),
+                    appliance.install_date_dt = DateTime.ParseExact(install_date, "ddd d MMM yyyy hh:mm:ss tt ", new System.Globalization.CultureInfo("en-US"),
                                 System.Globalization.DateTimeStyles.AllowWhiteSpaces);
-
-                    appliance.install_date_dt = obj;
                 }
                 catch (Exception ex)
                 {
@@ -241,9 +239,8 @@ namespace elkcollect.Helper
                     {
                         // Unlike the appliance date above, this one uses a 24-hour clock with the
                         // year last.
-                        var expire_obj = DateTime.ParseExact(data.install_date, "ddd MMM d HH:mm:ss yyyy", new System.Globalization.CultureInfo("en-US"),
+                        data.install_date_dt = DateTime.ParseExact(data.install_date, "ddd MMM d HH:mm:ss yyyy", new System.Globalization.CultureInfo("en-US"),
                             System.Globalization.DateTimeStyles.AllowWhiteSpaces);
-                        data.install_date_dt = expire_obj;
                     }
                     catch (Exception ex)
                     {
